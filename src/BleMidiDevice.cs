@@ -138,6 +138,10 @@ namespace TalnoVel
                                 if (result == GattCommunicationStatus.Success)
                                 {
                                     //device notify
+                                    if (this.registeredCharacteristic != null)
+                                    {
+                                        this.registeredCharacteristic.ValueChanged -= Characteristic_ValueChanged;
+                                    }
                                     this.registeredCharacteristic = characteristic;
                                     this.registeredCharacteristic.ValueChanged += Characteristic_ValueChanged;
                                     this.state = BLE_MIDI_DEVICE_STATE_NOTIFIED;
@@ -221,6 +225,7 @@ namespace TalnoVel
                 return false;
             }
             // Kept so that Dispose can release the service later.
+            this.registeredService?.Dispose();
             this.registeredService = sevice;
 
             result = await this.BleMidiNotifyEnableAsync(sevice);
@@ -276,13 +281,17 @@ namespace TalnoVel
         }
 
         /// <summary>
-        /// Private cleanup, not IDisposable. Errors are swallowed, and both fields end as null
-        /// either way, so a later LinkAsync creates a new device object.
+        /// Private cleanup, not IDisposable. The data handler is detached, errors are swallowed, and
+        /// all three fields end as null either way, so a later LinkAsync creates a new device object.
         /// </summary>
         private void Dispose()
         {
             try
             {
+                if (this.registeredCharacteristic != null)
+                {
+                    this.registeredCharacteristic.ValueChanged -= Characteristic_ValueChanged;
+                }
                 if (this.registeredService != null)
                 {
                     this.registeredService.Dispose();
@@ -299,6 +308,7 @@ namespace TalnoVel
             {
                 Console.WriteLine("BleMidiDevice Dispose Failed");
             }
+            this.registeredCharacteristic = null;
             this.registeredService = null;
             this.bluetoothLeDevice = null;
         }
@@ -332,6 +342,8 @@ namespace TalnoVel
                 }
             }
             this.Dispose();
+            this.state = BLE_MIDI_DEVICE_STATE_DISLINKED;
+            this.OnBleMidiStateChangedEvent?.Invoke(this.device, BLE_MIDI_DEVICE_STATE_DISLINKED);
             return relust;
         }
 
