@@ -216,8 +216,8 @@ namespace TalnoVel
             // was denied.
             await this.bluetoothLeDevice.RequestAccessAsync();
 
-            var sevice = await this.GetBleMidiServiceAsync();
-            if (sevice == null)
+            var service = await this.GetBleMidiServiceAsync();
+            if (service == null)
             {
                 Console.WriteLine("not found service!");
                 this.state = BLE_MIDI_DEVICE_STATE_DISLINKED;
@@ -226,9 +226,9 @@ namespace TalnoVel
             }
             // Kept so that Dispose can release the service later.
             this.registeredService?.Dispose();
-            this.registeredService = sevice;
+            this.registeredService = service;
 
-            result = await this.BleMidiNotifyEnableAsync(sevice);
+            result = await this.BleMidiNotifyEnableAsync(service);
             if (!result)
             {
                 this.state = BLE_MIDI_DEVICE_STATE_DISLINKED;
@@ -244,11 +244,11 @@ namespace TalnoVel
 
             // Copies the notified value into a managed array; the bytes are passed on unparsed.
             CryptographicBuffer.CopyToByteArray(args.CharacteristicValue, out byte[] data);
-            OnBleMidiDateReceivedEvent?.Invoke(device, data);
+            OnBleMidiDataReceivedEvent?.Invoke(device, data);
         }
 
-        public delegate void OnBleMidiDateReceivedHandler(MidiDevice device, byte[] data);
-        public event OnBleMidiDateReceivedHandler OnBleMidiDateReceivedEvent;
+        public delegate void OnBleMidiDataReceivedHandler(MidiDevice device, byte[] data);
+        public event OnBleMidiDataReceivedHandler OnBleMidiDataReceivedEvent;
 
         public delegate void OnBleMidiStateChangedHandler(MidiDevice device, int status);
         public event OnBleMidiStateChangedHandler OnBleMidiStateChangedEvent;
@@ -319,7 +319,7 @@ namespace TalnoVel
         /// </summary>
         public async Task<bool> DislinkAsync()
         {
-            bool relust = false;
+            bool result = false;
             if (this.registeredCharacteristic != null)
             {
                 try
@@ -330,7 +330,7 @@ namespace TalnoVel
                     GattClientCharacteristicConfigurationDescriptorValue.None);
 
                     Console.WriteLine("Descriptor write " + status);
-                    relust = (status == GattCommunicationStatus.Success);
+                    result = (status == GattCommunicationStatus.Success);
                 }
                 catch(Exception Ex)
                 {
@@ -344,7 +344,7 @@ namespace TalnoVel
             this.Dispose();
             this.state = BLE_MIDI_DEVICE_STATE_DISLINKED;
             this.OnBleMidiStateChangedEvent?.Invoke(this.device, BLE_MIDI_DEVICE_STATE_DISLINKED);
-            return relust;
+            return result;
         }
 
         /// <summary>

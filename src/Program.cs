@@ -28,7 +28,7 @@ namespace TalnoVel
             device.address = BleMidiScan.BleAddr2Str(addr);
             BleMidiDevice bleMidiDevice = new BleMidiDevice(device);
             bleMidiDevice.OnBleMidiStateChangedEvent += (d, status) => Console.WriteLine(string.Format("{0} state:{1}", d.address, StateNames[status]));
-            bleMidiDevice.OnBleMidiDateReceivedEvent += (d, data) => Console.WriteLine(string.Format("{0} data:{1}", d.address, BitConverter.ToString(data)));
+            bleMidiDevice.OnBleMidiDataReceivedEvent += (d, data) => Console.WriteLine(string.Format("{0} data:{1}", d.address, BitConverter.ToString(data)));
             if (!await bleMidiDevice.LinkAsync())
             {
                 return 1;

@@ -31,7 +31,7 @@ namespace TalnoVel.Tests
             BlePeripheral.RadioOn = true;
             this.bleMidiDevice = new BleMidiDevice(this.device);
             this.bleMidiDevice.OnBleMidiStateChangedEvent += (d, status) => this.states.Add(status);
-            this.bleMidiDevice.OnBleMidiDateReceivedEvent += (d, data) => this.received.Add((d, data));
+            this.bleMidiDevice.OnBleMidiDataReceivedEvent += (d, data) => this.received.Add((d, data));
         }
 
         [Fact]
