@@ -127,13 +127,12 @@ namespace TalnoVel
                         }
                         else
                         {
-                            var characteristic = item;
                             // Writing the notify descriptor to a characteristic without the Notify
                             // property would fail, so it is checked first.
-                            if (characteristic.CharacteristicProperties.HasFlag(GattCharacteristicProperties.Notify))
+                            if (item.CharacteristicProperties.HasFlag(GattCharacteristicProperties.Notify))
                             {
                                 // Write ClientCharacteristicConfigurationDescriptorValue
-                                var result = await characteristic.WriteClientCharacteristicConfigurationDescriptorAsync(
+                                var result = await item.WriteClientCharacteristicConfigurationDescriptorAsync(
                                     GattClientCharacteristicConfigurationDescriptorValue.Notify);
                                 if (result == GattCommunicationStatus.Success)
                                 {
@@ -142,7 +141,7 @@ namespace TalnoVel
                                     {
                                         this.registeredCharacteristic.ValueChanged -= Characteristic_ValueChanged;
                                     }
-                                    this.registeredCharacteristic = characteristic;
+                                    this.registeredCharacteristic = item;
                                     this.registeredCharacteristic.ValueChanged += Characteristic_ValueChanged;
                                     this.state = BLE_MIDI_DEVICE_STATE_NOTIFIED;
                                     this.OnBleMidiStateChangedEvent?.Invoke(this.device, BLE_MIDI_DEVICE_STATE_NOTIFIED);
@@ -304,7 +303,7 @@ namespace TalnoVel
                 }
                 Console.WriteLine("BleMidiDevice Dispose OK");
             }
-            catch (Exception Ex)
+            catch (Exception)
             {
                 Console.WriteLine("BleMidiDevice Dispose Failed");
             }
