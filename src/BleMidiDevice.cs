@@ -194,7 +194,7 @@ namespace TalnoVel
                         return false;
                     }
                 }
-                catch (Exception ex) // Windows.Devices.Bluetooth.BluetoothLE.BluetoothLEDevice.FromBluetoothAddressAsync will throw an exception if the bluetooth radio is not on
+                catch (Exception ex) // Windows.Devices.Bluetooth.BluetoothLEDevice.FromBluetoothAddressAsync will throw an exception if the bluetooth radio is not on
                 {
                     Console.WriteLine("Bluetooth radio is not on." + ex.Message);
                     this.bluetoothLeDevice = null;
