@@ -313,8 +313,8 @@ namespace TalnoVel
         }
 
         /// <summary>
-        /// Returns true only if turning notifications off succeeded; the handler is detached and
-        /// resources are freed in every case.
+        /// Returns true only if turning notifications off succeeded; Dispose detaches the handler and
+        /// frees the resources in every case.
         /// </summary>
         public async Task<bool> DislinkAsync()
         {
@@ -334,10 +334,6 @@ namespace TalnoVel
                 catch(Exception Ex)
                 {
                     Console.WriteLine("Descriptor write " + Ex.Message);
-                }
-                finally
-                {
-                    this.registeredCharacteristic.ValueChanged -= Characteristic_ValueChanged;
                 }
             }
             this.Dispose();
